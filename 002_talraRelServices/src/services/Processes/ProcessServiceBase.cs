@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+using caltevia.Common.Core.Logging;
+
+namespace talraRel.Services.Processes
+{
+    public abstract class ProcessServiceBase
+    {
+        private readonly ILogWrapper _logWrapper;
+        
+        protected ProcessServiceBase(ILogWrapper logWrapper)
+        {
+            _logWrapper = logWrapper;
+        }
+
+        protected void StopProcesses(IEnumerable<string> processNames)
+        {
+            foreach (var processName in processNames)
+            {
+                StopProcess(processName);
+            }
+        }
+        
+        private void StopProcess(string processName)
+        {
+            var procs = Process.GetProcessesByName(processName);
+            foreach (var proc in procs)
+            {
+                _logWrapper.Trace($"Killing process {proc.ProcessName} ({proc.Id})");
+                proc.Kill();
+
+                Thread.Sleep(1000); // Wait 1 secs
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace talraRel.Services.Adx
+{
+    public interface IAdxRegistratorService
+    {
+        void DeregisterWellKnownAddins(string installationFolder);
+    }
+}

@@ -1,0 +1,7 @@
+namespace talraRel.Services.RemovalStrategies
+{
+    public interface IRemovalStrategy
+    {
+        void Cleanup();
+    }
+}

@@ -1,0 +1,106 @@
+using System.Runtime.InteropServices;
+
+namespace talraRel.Services.RegistryAccess
+{
+    internal static class RegAccessNtuserDat
+    {
+        private const int TOKEN_ADJUST_PRIVILEGES = 0x00000020;
+        private const int TOKEN_QUERY = 0x00000008;
+        private const int SE_PRIVILEGE_ENABLED = 0x00000002;
+        private const string SE_RESTORE_NAME = "SeRestorePrivilege";
+        private const string SE_BACKUP_NAME = "SeBackupPrivilege";
+        private const uint HKEY_USERS = 0x80000003;
+
+        [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
+        private static extern int OpenProcessToken(
+            int processHandle,
+            int desiredAccess,
+            ref int tokenhandle);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Auto)]
+        private static extern int GetCurrentProcess();
+
+        [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
+        private static extern int LookupPrivilegeValue(
+            string lpsystemname,
+            string lpname,
+            [MarshalAs(UnmanagedType.Struct)]
+            ref LUID lpLuid);
+
+        [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
+        private static extern int AdjustTokenPrivileges(
+            int tokenhandle,
+            int disableprivs,
+            [MarshalAs(UnmanagedType.Struct)]
+            ref TOKEN_PRIVILEGES Newstate,
+            int bufferlength,
+            int PreivousState,
+            int Returnlength);
+
+        [DllImport("advapi32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        private static extern int RegLoadKey(
+            uint hKey,
+            string lpSubKey,
+            string lpFile);
+
+        [DllImport("advapi32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        private static extern int RegUnLoadKey(
+            uint hKey,
+            string lpSubKey);
+
+        /// <summary>
+        /// Loads the ntuser.dat file at the specified path
+        /// </summary>
+        /// <param name="subKeyName">Name of the subkey.</param>
+        /// <param name="ntuserDatFilePath">Path to the ntuser.dat file.</param>
+        /// <returns>true if the load key was successful</returns>
+        internal static bool MountUsersRegistryKeyFile(string subKeyName, string ntuserDatFilePath)
+        {
+            int token = 0;
+            TOKEN_PRIVILEGES token_privileges;
+            TOKEN_PRIVILEGES token_privileges1;
+            LUID luid = default(LUID);
+            LUID luid1 = default(LUID);
+            OpenProcessToken(GetCurrentProcess(), TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY, ref token);
+
+            LookupPrivilegeValue(null, SE_RESTORE_NAME, ref luid);
+            LookupPrivilegeValue(null, SE_BACKUP_NAME, ref luid1);
+
+            token_privileges.PrivilegeCount = 1;
+            token_privileges.Attributes = SE_PRIVILEGE_ENABLED;
+            token_privileges.Luid = luid;
+            AdjustTokenPrivileges(token, 0, ref token_privileges, 1024, 0, 0);
+
+            token_privileges1.PrivilegeCount = 1;
+            token_privileges1.Attributes = SE_PRIVILEGE_ENABLED;
+            token_privileges1.Luid = luid1;
+            AdjustTokenPrivileges(token, 0, ref token_privileges1, 1024, 0, 0);
+
+            int result = RegLoadKey(HKEY_USERS, subKeyName, ntuserDatFilePath);
+
+            return result == 0;
+        }
+
+        /// <summary>
+        /// Unloads the registry hive by the key name
+        /// </summary>
+        /// <param name="subKeyName">Name of the subkey.</param>
+        internal static int UnmountUsersRegistryKeyFile(string subKeyName)
+        {
+            return RegUnLoadKey(HKEY_USERS, subKeyName);
+        }
+
+        private struct LUID
+        {
+            public int LowPart;
+            public int HighPart;
+        }
+
+        private struct TOKEN_PRIVILEGES
+        {
+            public int PrivilegeCount;
+            public LUID Luid;
+            public int Attributes;
+        }
+    }
+}
