@@ -1,7 +1,7 @@
 using Autofac;
 using talraRel.Services.Autofac.IoC;
 using talraRel.Services.RemovalStrategies;
-using caltevia.Common.Core.Logging;
+using mio.Common.Core.Logging;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using caltevia.Common.Core.Logging;
+using mio.Common.Core.Logging;
 
 namespace talraRel.Services.Processes
 {

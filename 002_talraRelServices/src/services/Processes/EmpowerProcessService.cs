@@ -1,4 +1,4 @@
-using caltevia.Common.Core.Logging;
+using mio.Common.Core.Logging;
 using System.Collections.Generic;
 
 namespace talraRel.Services.Processes

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
-using caltevia.Common.Core.Logging;
+using mio.Common.Core.Logging;
 
 namespace talraRel.Services.Processes
 {

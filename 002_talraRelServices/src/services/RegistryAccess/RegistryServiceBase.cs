@@ -4,7 +4,7 @@ using System.IO.Abstractions;
 using talraRel.Services.Products;
 using talraRel.Services.User;
 using Microsoft.Win32;
-using caltevia.Common.Core.Logging;
+using mio.Common.Core.Logging;
 
 namespace talraRel.Services.RegistryAccess
 {

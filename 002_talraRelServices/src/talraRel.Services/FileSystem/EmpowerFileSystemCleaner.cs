@@ -13,7 +13,7 @@ namespace talraRel.Services.FileSystem
 
         public override string[] FileNames { get; } = new[] { "LocalServiceConfig.json", "RemoteServiceConfig.xml", "LicenseKey.txt", "license.key", "empowerDevice.dat", "syncstatus.json" };
 
-        public EmpowerFileSystemCleaner(IFileSystem fileSystem, mio.Common.Core.Logging.ILogWrapper logWrapper) : base(fileSystem, logWrapper)
+        public EmpowerFileSystemCleaner(IFileSystem fileSystem, mio.Common.Core.Logging.ILogWrapper logWrapper, mio.Common.Core.Helper.IStringAnonymizer stringAnonymizer) : base(fileSystem, logWrapper, stringAnonymizer)
         {
             _fileSystem = fileSystem;
             _logWrapper = logWrapper;

@@ -1,5 +1,6 @@
 using talraRel.Services.Adx;
 using talraRel.Services.FileSystem;
+using mio.Common.Core.Helper;
 using mio.Common.Core.Logging;
 using System;
 using System.Linq;
@@ -17,6 +18,7 @@ namespace talraRel.Services.RemovalStrategies
     {
         private readonly IAdxRegistratorService _adxRegistratorService;
         private readonly ILogWrapper _logWrapper;
+        private readonly IStringAnonymizer _stringAnonymizer;
         private readonly FileSystemCleanerBase _fileSystemCleaner;
         private readonly EmpowerRegistryService _empowerRegistryService;
         private readonly Func<string, EmpowerUser> _createUser;
@@ -29,7 +31,8 @@ namespace talraRel.Services.RemovalStrategies
             , EmpowerProcessService processService
             , Func<string, EmpowerUser> createUser
             , IFileSystem fileSystem
-            , ILogWrapper logWrapper)
+            , ILogWrapper logWrapper
+            , IStringAnonymizer stringAnonymizer)
         {
             _adxRegistratorService = adxRegistratorService;
             _fileSystemCleaner = fileSystemCleaner;
@@ -38,6 +41,7 @@ namespace talraRel.Services.RemovalStrategies
             _createUser = createUser;
             _fileSystem = fileSystem;
             _logWrapper = logWrapper;
+            _stringAnonymizer = stringAnonymizer;
         }
 
         public void Cleanup()
@@ -73,7 +77,7 @@ namespace talraRel.Services.RemovalStrategies
             _empowerRegistryService.RemoveComAddinRegistrationsPerMachine();
 
             _logWrapper.Trace("Running MSI uninstall processes of found products in quiet mode");
-            IEmpowerInstallerHandler machineWideInstallerHandler = new LocalMachineInstallerHandler(_fileSystem, _logWrapper);
+            IEmpowerInstallerHandler machineWideInstallerHandler = new LocalMachineInstallerHandler(_fileSystem, _logWrapper, _stringAnonymizer);
             var resultMsiProductIds = machineWideInstallerHandler.CleanupInstaller(new string[0]).ToList();
 
             _logWrapper.Trace("Cleaning All Users Profile");

@@ -1,6 +1,7 @@
 using talraRel.Services.Exceptions;
 using talraRel.Services.FileSystem;
 using talraRel.Services.RegistryAccess;
+using mio.Common.Core.Helper;
 using mio.Common.Core.Logging;
 using System;
 using System.Collections.Generic;
@@ -13,7 +14,7 @@ namespace talraRel.Services.User
         private readonly IFileSystem _fileSystem;
         private readonly ILogWrapper _logWrapper;
 
-        public EmpowerUser(string profilePath, EmpowerRegistryService registryService, EmpowerFileSystemCleaner fileSystemCleaner, IFileSystem fileSystem, ILogWrapper logWrapper) : base(profilePath, registryService, fileSystemCleaner, fileSystem, logWrapper)
+        public EmpowerUser(string profilePath, EmpowerRegistryService registryService, EmpowerFileSystemCleaner fileSystemCleaner, IFileSystem fileSystem, ILogWrapper logWrapper, IStringAnonymizer stringAnonymizer) : base(profilePath, registryService, fileSystemCleaner, fileSystem, logWrapper, stringAnonymizer)
         {
             _fileSystem = fileSystem;
             _logWrapper = logWrapper;

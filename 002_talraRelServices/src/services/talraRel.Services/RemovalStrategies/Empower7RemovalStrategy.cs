@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using talraRel.Services.RegistryAccess;
 using talraRel.Services.User;
-using caltevia.Common.Core.Logging;
+using mio.Common.Core.Logging;
 
 namespace talraRel.Services.RemovalStrategies
 {

@@ -5,8 +5,8 @@ using talraRel.Services.Charts;
 using talraRel.Services.Exceptions;
 using talraRel.Services.FileSystem;
 using talraRel.Services.RegistryAccess;
-using caltevia.Common.Core.Helper;
-using caltevia.Common.Core.Logging;
+using mio.Common.Core.Helper;
+using mio.Common.Core.Logging;
 using Microsoft.Win32;
 
 namespace talraRel.Services.User

@@ -4,8 +4,8 @@ using System.IO.Abstractions;
 using talraRel.Services.Exceptions;
 using talraRel.Services.FileSystem;
 using talraRel.Services.RegistryAccess;
-using caltevia.Common.Core.Helper;
-using caltevia.Common.Core.Logging;
+using mio.Common.Core.Helper;
+using mio.Common.Core.Logging;
 
 namespace talraRel.Services.User
 {

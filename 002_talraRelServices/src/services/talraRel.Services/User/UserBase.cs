@@ -7,8 +7,8 @@ using talraRel.Services.FileSystem;
 using talraRel.Services.Installer;
 using talraRel.Services.Products;
 using talraRel.Services.RegistryAccess;
-using caltevia.Common.Core.Helper;
-using caltevia.Common.Core.Logging;
+using mio.Common.Core.Helper;
+using mio.Common.Core.Logging;
 using Microsoft.Win32;
 
 namespace talraRel.Services.User

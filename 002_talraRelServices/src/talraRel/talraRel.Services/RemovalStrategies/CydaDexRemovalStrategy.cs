@@ -85,7 +85,7 @@ namespace talraRel.Services.RemovalStrategies
 
             _logWrapper.Trace("Running MSI uninstall processes of found products in quiet mode");
             var installerHandler = new LocalMachineInstallerHandler(_fileSystem, _logWrapper, _stringAnonymizer);
-            var uninstalledProductGuids = installerHandler.CleanupInstaller().ToList();
+            var uninstalledProductGuids = installerHandler.CleanupInstaller(new string[0]).ToList();
 
             _logWrapper.Trace("Cleaning All Users Profile");
             var commonAppLocation = _fileSystem.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "CydaDex\\");

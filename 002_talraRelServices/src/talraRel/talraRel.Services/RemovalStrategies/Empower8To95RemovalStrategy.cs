@@ -76,7 +76,7 @@ namespace talraRel.Services.RemovalStrategies
 
             _logWrapper.Trace("Running MSI uninstall processes of found products in quiet mode");
             IEmpowerInstallerHandler installerHandler = new LocalMachineInstallerHandler(_fileSystem, _logWrapper, _stringAnonymizer);
-            IEnumerable<string> uninstalledProductGuids = installerHandler.CleanupInstaller().ToList();
+            IEnumerable<string> uninstalledProductGuids = installerHandler.CleanupInstaller(new string[0]).ToList();
 
             _logWrapper.Trace("Cleaning All Users Profile");
             string commonAppLocation = _fileSystem.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "empower\\");

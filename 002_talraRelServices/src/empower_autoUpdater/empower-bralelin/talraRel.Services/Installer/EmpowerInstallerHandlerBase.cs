@@ -6,8 +6,8 @@ using System.IO.Abstractions;
 using System.Linq;
 using talraRel.Services.Products;
 using Microsoft.Win32;
-using caltevia.Common.Core.Helper;
-using caltevia.Common.Core.Logging;
+using mio.Common.Core.Helper;
+using mio.Common.Core.Logging;
 
 namespace talraRel.Services.Installer
 {
