@@ -3,7 +3,12 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Autofac;
 using Microsoft.Win32;
+using NLog;
+using NLog.Targets;
+using talraRel.Services.Autofac.IoC;
+using talraRel.Services.RemovalStrategies;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -20,7 +25,15 @@ namespace talraRel.Tests
         public static readonly string Store = Path.Combine(Root, "registry");
         public static readonly string Work = Path.Combine(Root, "work");
 
-        static TestMachine() => Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Store);
+        public static readonly MemoryTarget Log = new MemoryTarget { Layout = "${level}|${message:withexception=true}" };
+
+        static TestMachine()
+        {
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Store);
+            var configuration = new NLog.Config.LoggingConfiguration();
+            configuration.AddRuleForAllLevels(Log);
+            LogManager.Configuration = configuration;
+        }
 
         /// <summary>An empty machine with what every Windows machine has: HKLM\SOFTWARE\Classes and HKU\.DEFAULT.</summary>
         public static void Reset()
@@ -32,6 +45,65 @@ namespace talraRel.Tests
             Directory.SetCurrentDirectory(Work);
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Classes").Close();
             Registry.Users.CreateSubKey(".DEFAULT").Close();
+            Log.Logs.Clear();
+        }
+
+        public static string Logged => string.Join("\n", Log.Logs);
+
+        /// <summary>Runs the strategy of that type as the program gets it from the container.</summary>
+        public static void Cleanup<T>() where T : IRemovalStrategy =>
+            AutofacContainer.InitializeContainer().Resolve<IEnumerable<IRemovalStrategy>>().OfType<T>().Single().Cleanup();
+
+        public static void SetValues(RegistryKey root, string path, params (string Name, object Value)[] values)
+        {
+            using var key = root.CreateSubKey(path);
+            foreach (var (name, value) in values)
+                key.SetValue(name, value);
+        }
+
+        public static bool KeyExists(RegistryKey root, string path)
+        {
+            using var key = root.OpenSubKey(path);
+            return key != null;
+        }
+
+        /// <summary>The key's value names in ordinal order.</summary>
+        public static string[] ValueNames(RegistryKey root, string path)
+        {
+            using var key = root.OpenSubKey(path);
+            return key.GetValueNames().OrderBy(name => name, StringComparer.Ordinal).ToArray();
+        }
+
+        /// <summary>A file (and its folders) under <paramref name="folder"/>, which is made under the test's root when relative.</summary>
+        public static string MakeFile(string folder, string name)
+        {
+            var path = Path.Combine(Root, folder, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, name);
+            return path;
+        }
+
+        public static string MakeFolder(string folder, string name)
+        {
+            var path = Path.Combine(Root, folder, name);
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        /// <summary>
+        /// A user profile folder named <paramref name="user"/> (so HKU\&lt;user&gt; is where its hive is mounted),
+        /// listed in ProfileList, with ntuser.dat and the user's classes hive file where asked.
+        /// </summary>
+        public static string AddProfile(string user, bool ntuser = true, bool classes = true)
+        {
+            var profile = MakeFolder("profiles", user);
+            if (ntuser)
+                MakeFile(profile, "ntuser.dat");
+            if (classes)
+                MakeFile(profile, @"AppData\Local\Microsoft\Windows\UsrClass.dat");
+            SetValues(Registry.LocalMachine, $@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\s-1-5-21-{user}",
+                ("ProfileImagePath", profile));
+            return profile;
         }
 
         /// <summary>A process of that name (a copy of /bin/sleep), ended when disposed.</summary>

@@ -7,10 +7,10 @@ namespace talraRel.Services.Autofac.IoC.Modules
     {
         protected override void Load(ContainerBuilder builder)
         {
-            builder.RegisterType<Empower96RemovalStrategy>().As<IRemovalStrategy>();
             builder.RegisterType<Empower8To95RemovalStrategy>().As<IRemovalStrategy>();
-            builder.RegisterType<CydaDexRemovalStrategy>().As<IRemovalStrategy>();
+            builder.RegisterType<Empower96RemovalStrategy>().As<IRemovalStrategy>();
             builder.RegisterType<Empower7RemovalStrategy>().As<IRemovalStrategy>();
+            builder.RegisterType<CydaDexRemovalStrategy>().As<IRemovalStrategy>();
         }
     }
 }
