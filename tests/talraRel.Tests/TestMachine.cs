@@ -61,6 +61,12 @@ namespace talraRel.Tests
                 key.SetValue(name, value);
         }
 
+        public static void AssertGone(RegistryKey root, params string[] paths) =>
+            Assert.All(paths, path => Assert.False(KeyExists(root, path), path));
+
+        public static void AssertKept(RegistryKey root, params string[] paths) =>
+            Assert.All(paths, path => Assert.True(KeyExists(root, path), path));
+
         public static bool KeyExists(RegistryKey root, string path)
         {
             using var key = root.OpenSubKey(path);
@@ -83,6 +89,18 @@ namespace talraRel.Tests
             return path;
         }
 
+        /// <summary>A script that logs its arguments as one line of <see cref="Calls"/>.</summary>
+        public static string MakeScript(string folder, string name)
+        {
+            var path = MakeFile(folder, name);
+            File.WriteAllText(path, $"#!/bin/sh\necho \"{name} $*\" >> \"{Path.Combine(Root, "calls.txt")}\"\n");
+            Process.Start("chmod", $"+x \"{path}\"").WaitForExit();
+            return path;
+        }
+
+        public static string[] Calls =>
+            File.Exists(Path.Combine(Root, "calls.txt")) ? File.ReadAllLines(Path.Combine(Root, "calls.txt")) : new string[0];
+
         public static string MakeFolder(string folder, string name)
         {
             var path = Path.Combine(Root, folder, name);
@@ -94,14 +112,14 @@ namespace talraRel.Tests
         /// A user profile folder named <paramref name="user"/> (so HKU\&lt;user&gt; is where its hive is mounted),
         /// listed in ProfileList, with ntuser.dat and the user's classes hive file where asked.
         /// </summary>
-        public static string AddProfile(string user, bool ntuser = true, bool classes = true)
+        public static string AddProfile(string user, bool ntuser = true, bool classes = true, string sid = null)
         {
             var profile = MakeFolder("profiles", user);
             if (ntuser)
                 MakeFile(profile, "ntuser.dat");
             if (classes)
                 MakeFile(profile, @"AppData\Local\Microsoft\Windows\UsrClass.dat");
-            SetValues(Registry.LocalMachine, $@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\s-1-5-21-{user}",
+            SetValues(Registry.LocalMachine, $@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\{sid ?? "s-1-5-21-" + user}",
                 ("ProfileImagePath", profile));
             return profile;
         }
