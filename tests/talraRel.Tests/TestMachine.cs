@@ -24,6 +24,7 @@ namespace talraRel.Tests
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "talraRel.Tests");
         public static readonly string Store = Path.Combine(Root, "registry");
         public static readonly string Work = Path.Combine(Root, "work");
+        private static readonly string CallsFile = Path.Combine(Root, "calls.txt");
 
         public static readonly MemoryTarget Log = new MemoryTarget { Layout = "${level}|${message:withexception=true}" };
 
@@ -93,13 +94,13 @@ namespace talraRel.Tests
         public static string MakeScript(string folder, string name)
         {
             var path = MakeFile(folder, name);
-            File.WriteAllText(path, $"#!/bin/sh\necho \"{name} $*\" >> \"{Path.Combine(Root, "calls.txt")}\"\n");
+            File.WriteAllText(path, $"#!/bin/sh\necho \"{name} $*\" >> \"{CallsFile}\"\n");
             Process.Start("chmod", $"+x \"{path}\"").WaitForExit();
             return path;
         }
 
         public static string[] Calls =>
-            File.Exists(Path.Combine(Root, "calls.txt")) ? File.ReadAllLines(Path.Combine(Root, "calls.txt")) : new string[0];
+            File.Exists(CallsFile) ? File.ReadAllLines(CallsFile) : new string[0];
 
         public static string MakeFolder(string folder, string name)
         {

@@ -9,7 +9,7 @@ namespace talraRel.Tests
     public class UserProfileTests
     {
         private const string PowerPointAddins = @"jdoe\SOFTWARE\Microsoft\Office\PowerPoint\Addins";
-        private const string Run = @"jdoe\SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+        private const string Run = @"jdoe\" + RemovalJobTests.Run;
 
         public UserProfileTests() => Reset();
 
