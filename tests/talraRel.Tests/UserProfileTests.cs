@@ -28,6 +28,9 @@ namespace talraRel.Tests
         public void CleansAMountedProfile()
         {
             var profile = AddUserData();
+            var reachRootPath = MakeFolder("reach", "jdoe");
+            MakeFile(reachRootPath, "logs/today.log");
+            SetValues(Registry.Users, @"jdoe\Environment", ("ReachRootPath", reachRootPath));
 
             Cleanup<Empower96RemovalStrategy>();
 
@@ -36,6 +39,7 @@ namespace talraRel.Tests
             Assert.Equal(new[] { "OneDrive" }, ValueNames(Registry.Users, Run));
             Assert.False(KeyExists(Registry.Users, @"jdoe\SOFTWARE\empower"));
             Assert.False(Directory.Exists(Path.Combine(profile, @"AppData\Local\empower\")));
+            Assert.False(Directory.Exists(reachRootPath));
         }
 
         [Fact]

@@ -355,7 +355,7 @@ namespace talraRel.Services.User
             _fileSystemCleaner.CleanupEmpowerDataInDirectory(AppDataRoamingPath);
 
             var reachRootPathUser =
-                Environment.GetEnvironmentVariable("ReachRootPath", EnvironmentVariableTarget.User);
+                Registry.GetValue($@"HKEY_USERS\{RegistryMountPoint}\Environment", "ReachRootPath", null) as string;
 
             if (reachRootPathUser == null)
                 return;
