@@ -71,12 +71,14 @@ namespace talraRel.Tests
             SetValues(LocalMachine, UserData + @"\Components\c2", ("22c0e6a9", @"C:\Program Files (x86)\empower\charts.dll"));
             SetValues(LocalMachine, UserData + @"\Components\c3", ("22c0e6a9", @"C:\ProgramData\charts.config"));
             SetValues(LocalMachine, UserData + @"\Components\c4", ("f0f0f0f0", @"C:\Program Files\Other\other.dll"));
+            SetValues(LocalMachine, UserData + @"\Components\c5", ("11c0e6a9", @"C:\Windows\shared.dll"), ("f0f0f0f0", @"C:\Windows\shared.dll"));
 
             Cleanup<Empower96RemovalStrategy>();
 
             AssertGone(LocalMachine, UserData + @"\Products\11c0e6a9", UserData + @"\Products\22c0e6a9",
                 UserData + @"\Components\c1", UserData + @"\Components\c2", UserData + @"\Components\c3");
             AssertKept(LocalMachine, UserData + @"\Products\f0f0f0f0", UserData + @"\Components\c4");
+            Assert.Equal(new[] { "f0f0f0f0" }, ValueNames(LocalMachine, UserData + @"\Components\c5"));
         }
     }
 }

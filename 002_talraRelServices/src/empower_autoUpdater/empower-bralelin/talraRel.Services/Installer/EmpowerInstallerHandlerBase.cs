@@ -262,7 +262,9 @@ namespace talraRel.Services.Installer
                 _logWrapper.Trace(
                     $"Cleaning {CONST_REGPATH_PACKAGEKEYROOT}\\" + userEntry + "\\Components\\" + packageKeyName);
 
-                userDataComponentsKey.DeleteSubKeyTree(packageKeyName);
+                packageKey.DeleteValue(installerEntry);
+                if (packageKey.ValueCount == 0)
+                    userDataComponentsKey.DeleteSubKeyTree(packageKeyName);
             }
         }
 
