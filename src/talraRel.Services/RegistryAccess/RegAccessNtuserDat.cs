@@ -57,24 +57,24 @@ namespace talraRel.Services.RegistryAccess
         internal static bool MountUsersRegistryKeyFile(string subKeyName, string ntuserDatFilePath)
         {
             int token = 0;
-            TOKEN_PRIVILEGES token_privileges;
-            TOKEN_PRIVILEGES token_privileges1;
-            LUID luid = default(LUID);
-            LUID luid1 = default(LUID);
+            TOKEN_PRIVILEGES restorePrivileges;
+            TOKEN_PRIVILEGES backupPrivileges;
+            LUID restoreLuid = default(LUID);
+            LUID backupLuid = default(LUID);
             OpenProcessToken(GetCurrentProcess(), TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY, ref token);
 
-            LookupPrivilegeValue(null, SE_RESTORE_NAME, ref luid);
-            LookupPrivilegeValue(null, SE_BACKUP_NAME, ref luid1);
+            LookupPrivilegeValue(null, SE_RESTORE_NAME, ref restoreLuid);
+            LookupPrivilegeValue(null, SE_BACKUP_NAME, ref backupLuid);
 
-            token_privileges.PrivilegeCount = 1;
-            token_privileges.Attributes = SE_PRIVILEGE_ENABLED;
-            token_privileges.Luid = luid;
-            AdjustTokenPrivileges(token, 0, ref token_privileges, 1024, 0, 0);
+            restorePrivileges.PrivilegeCount = 1;
+            restorePrivileges.Attributes = SE_PRIVILEGE_ENABLED;
+            restorePrivileges.Luid = restoreLuid;
+            AdjustTokenPrivileges(token, 0, ref restorePrivileges, 1024, 0, 0);
 
-            token_privileges1.PrivilegeCount = 1;
-            token_privileges1.Attributes = SE_PRIVILEGE_ENABLED;
-            token_privileges1.Luid = luid1;
-            AdjustTokenPrivileges(token, 0, ref token_privileges1, 1024, 0, 0);
+            backupPrivileges.PrivilegeCount = 1;
+            backupPrivileges.Attributes = SE_PRIVILEGE_ENABLED;
+            backupPrivileges.Luid = backupLuid;
+            AdjustTokenPrivileges(token, 0, ref backupPrivileges, 1024, 0, 0);
 
             int result = RegLoadKey(HKEY_USERS, subKeyName, ntuserDatFilePath);
 

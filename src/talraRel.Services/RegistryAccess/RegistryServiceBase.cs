@@ -387,9 +387,9 @@ namespace talraRel.Services.RegistryAccess
         {
             var allUsers = new List<IUser>();
             
-            using (var windows = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList", false))
+            using (var profileListKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList", false))
             {
-                if (windows == null)
+                if (profileListKey == null)
                 {
                     _logWrapper.Warn("Could not get users of the local system.");
                     return allUsers;
@@ -397,14 +397,14 @@ namespace talraRel.Services.RegistryAccess
                 
                 _logWrapper.Trace(@"Getting profiles from SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList");
 
-                foreach (var subkey in windows.GetSubKeyNames())
+                foreach (var subkey in profileListKey.GetSubKeyNames())
                 {
                     //skip the initial stuff that do not represent profiles
                     if (subkey.Length < 10) continue;
                     
                      _logWrapper.Trace("Found profile " + subkey);
                     
-                    using (var profileKey = windows.OpenSubKey(subkey, false))
+                    using (var profileKey = profileListKey.OpenSubKey(subkey, false))
                     {
                         var user = CreateUserFromProfileKey(profileKey, createUser);
                         if (user != null)

@@ -114,8 +114,8 @@ namespace talraRel.Services.RemovalStrategies
             _logWrapper.Debug("Starting cleanup for each available profile...");
 
             _logWrapper.Trace("Getting all users of the local system");
-            var allUserProfilePaths = _empowerRegistryService.GetAllUsersOfLocalSystem(_createUser).ToList();
-            foreach (var user in allUserProfilePaths)
+            var users = _empowerRegistryService.GetAllUsersOfLocalSystem(_createUser).ToList();
+            foreach (var user in users)
             {
                 user.CleanUserProfile(removedMsiProductGuids);
             }

@@ -93,18 +93,18 @@ namespace talraRel.Services.User
                         if (removed)
                         {
                             // As per usual get rid of the reginstalled sign
-                            using (var regKey1 =
+                            using (var featuresKey =
                                 key.OpenSubKey(
                                     _fileSystem.Path.Combine(RegistryMountPoint, @"SOFTWARE\Microsoft\Installer\Features"), true))
                             {
-                                regKey1?.DeleteSubKeyTree(item, false);
+                                featuresKey?.DeleteSubKeyTree(item, false);
                             }
 
-                            using (var regKey2 =
+                            using (var upgradeCodesKey =
                                 key.OpenSubKey(
                                     _fileSystem.Path.Combine(RegistryMountPoint, @"SOFTWARE\Microsoft\Installer\UpgradeCodes"), true))
                             {
-                                RemoveUpgradeKeys(regKey2, item);
+                                RemoveUpgradeKeys(upgradeCodesKey, item);
                             }
                         }
                     }
