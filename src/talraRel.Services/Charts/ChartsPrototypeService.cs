@@ -49,7 +49,7 @@ namespace talraRel.Services.Charts
 
         private string CleanProductRegistryEntryAndGetInstallPath(RegistryKey userRootKey)
         {
-            var costumizedInstallationPath = default(string);
+            string costumizedInstallationPath = null;
             using (var mioRegistryKey = userRootKey.OpenSubKey(@"SOFTWARE\cydadex", true))
             {
                 if (mioRegistryKey == null)
@@ -198,7 +198,7 @@ namespace talraRel.Services.Charts
 
         private void RemovePerMachineInstallerPath()
         {
-            const string perMachineDatabasePath = @"C:\Windows\Installer\{F7479E4E-B902-4322-BBA7-EE8CEF9BFC43}";
+            const string perMachineDatabasePath = @"C:\Windows\Installer\" + PER_MACHINE_PROTOTYPE_INSTALLER_KEY;
             try
             {
                 if (_fileSystem.Directory.Exists(perMachineDatabasePath))

@@ -250,8 +250,7 @@ namespace talraRel.Services.Installer
             using var componentKey = userDataComponentsKey.OpenSubKey(installerEntry);
             if (componentKey != null) userDataComponentsKey.DeleteSubKeyTree(installerEntry);
 
-            var componentKeyNames = userDataComponentsKey.GetSubKeyNames();
-            var packageKeys = componentKeyNames;
+            var packageKeys = userDataComponentsKey.GetSubKeyNames();
             foreach (var packageKeyName in packageKeys)
             {
                 using var packageKey = userDataComponentsKey.OpenSubKey(packageKeyName, true);
@@ -295,7 +294,7 @@ namespace talraRel.Services.Installer
                 ? InstallerType.Msi
                 : InstallerType.Exe);
 
-            var retVal = new InstallerInformation()
+            return new InstallerInformation
             {
                 DisplayName = displayName,
                 InstallerType = installerType,
@@ -303,8 +302,6 @@ namespace talraRel.Services.Installer
                 UninstallString = uninstallString,
                 IsEmpowerInstaller = true
             };
-
-            return retVal;
         }
 
         private ProductExe GetExeInstaller(InstallerInformation installerInformation, string uninstallKeyLocation,
@@ -366,8 +363,7 @@ namespace talraRel.Services.Installer
             }
         }
 
-        private void
-            GetInstallerInformationAndAttach(ProductMsi installation, RegistryKey packageKey)
+        private void GetInstallerInformationAndAttach(ProductMsi installation, RegistryKey packageKey)
         {
             var packageKeyNames = packageKey.GetSubKeyNames();
             foreach (var packageKeyName in packageKeyNames)

@@ -166,7 +166,7 @@ namespace talraRel.Services.RegistryAccess
             {
                 if (softwareKey == null) return;
                 
-                using (var productKey = softwareKey.OpenSubKey($"{ProductRegistrySubkeyName}", true))
+                using (var productKey = softwareKey.OpenSubKey(ProductRegistrySubkeyName, true))
                 {
                     if (productKey != null)
                     {
@@ -175,7 +175,7 @@ namespace talraRel.Services.RegistryAccess
                 }
 
                 if (!allDeleted) return;
-                softwareKey.DeleteSubKeyTree($"{ProductRegistrySubkeyName}", false);
+                softwareKey.DeleteSubKeyTree(ProductRegistrySubkeyName, false);
             }
         }
 

@@ -90,12 +90,11 @@ namespace talraRel.Services.User
                 return;
             }
 
-            var ceFilePath = ceFile;
             var configFilePath = _fileSystem.Path.Combine(folderPath, "Config.dat");
             var syncDataPath = _fileSystem.Path.Combine(folderPath, "SyncData");
             var presentationCachePath = _fileSystem.Path.Combine(folderPath, "PresentationCache");
 
-            _fileSystemCleaner.TryDeleteFile(ceFilePath);
+            _fileSystemCleaner.TryDeleteFile(ceFile);
             _fileSystemCleaner.TryDeleteFile(configFilePath);
             _fileSystemCleaner.TryDeleteDirectory(syncDataPath);
             _fileSystemCleaner.TryDeleteDirectory(presentationCachePath);

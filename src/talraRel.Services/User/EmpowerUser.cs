@@ -69,7 +69,7 @@ namespace talraRel.Services.User
 
         public override void RemoveStartMenuEntries()
         {
-            _logWrapper.Trace($"Removing Start Menu entries for user");
+            _logWrapper.Trace("Removing Start Menu entries for user");
 
             try
             {

@@ -57,7 +57,7 @@ namespace talraRel.Services.User
         {
             // Starts with profileid followed by _Classes because registry hive is mounted
 
-            _logWrapper.Trace($@"Cleaning Classes\Installer\Products");
+            _logWrapper.Trace(@"Cleaning Classes\Installer\Products");
             using (var key = RegistryKey.OpenBaseKey(RegistryHive.Users, RegistryView.Registry64))
             using (var productsKey = key.OpenSubKey(_fileSystem.Path.Combine(RegistryMountPointClasses, @"Installer\Products"), true))
             {
@@ -77,7 +77,7 @@ namespace talraRel.Services.User
                 }
             }
 
-            _logWrapper.Trace($@"Cleaning SOFTWARE\Microsoft\Installer\Products");
+            _logWrapper.Trace(@"Cleaning SOFTWARE\Microsoft\Installer\Products");
             using (var key = RegistryKey.OpenBaseKey(RegistryHive.Users, RegistryView.Registry64))
             using (var productsKey = key.OpenSubKey(
                 _fileSystem.Path.Combine(RegistryMountPoint, @"SOFTWARE\Microsoft\Installer\Products"), true))
@@ -361,16 +361,14 @@ namespace talraRel.Services.User
                 return;
 
             // dedicated per user installations are supported so wee need to take care
-            _logWrapper.Trace($"Cleaning %ReachRootPath% installation folder");
+            _logWrapper.Trace("Cleaning %ReachRootPath% installation folder");
             _fileSystemCleaner.CleanupEmpowerDataInDirectory(reachRootPathUser);
         }
 
         private string GetMountedRegistryPath()
         {
-            var hKeyUser = Registry.Users;
-
             // Loop through SIDs
-            foreach (var sid in hKeyUser.GetSubKeyNames())
+            foreach (var sid in Registry.Users.GetSubKeyNames())
             {
                 using (var key = Registry.Users.OpenSubKey(sid))
                 using (var subKey = key?.OpenSubKey("Volatile Environment"))
