@@ -42,7 +42,10 @@ namespace talraRel.CLI
             }
             catch (Exception ex)
             {
-                _logWrapper.Error(ex, "");
+                if (_logWrapper == null)
+                    Console.Error.WriteLine(ex);
+                else
+                    _logWrapper.Error(ex, "");
                 Environment.Exit(9);
             }
         }

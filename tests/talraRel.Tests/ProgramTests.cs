@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace talraRel.Tests
@@ -28,6 +31,19 @@ namespace talraRel.Tests
             var (exitCode, output) = TestMachine.RunCli();
             Assert.Equal(0, exitCode);
             Assert.Contains("Removal process finished!", output);
+        }
+
+        [Fact]
+        public void ExitsWith9WhenTheContainerCannotBeBuilt()
+        {
+            var folder = TestMachine.MakeFolder("cli", "");
+            foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(file => Path.GetFileName(file) != "NLog.dll"))
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+
+            var (exitCode, output) = TestMachine.RunCli(folder);
+
+            Assert.Equal(9, exitCode);
+            Assert.Contains("Could not load file or assembly 'NLog", output);
         }
     }
 }

@@ -134,9 +134,10 @@ namespace talraRel.Tests
             return new SleepingProcess(Process.Start(file, "60"));
         }
 
-        public static (int ExitCode, string Output) RunCli()
+        /// <summary>Starts talraRel.CLI.exe of the test build, or of <paramref name="folder"/>, under mono.</summary>
+        public static (int ExitCode, string Output) RunCli(string folder = null)
         {
-            var cli = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "talraRel.CLI.exe");
+            var cli = Path.Combine(folder ?? AppDomain.CurrentDomain.BaseDirectory, "talraRel.CLI.exe");
             var info = new ProcessStartInfo("mono", $"\"{cli}\"")
             {
                 WorkingDirectory = Work,
