@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Autofac;
@@ -44,16 +46,31 @@ namespace talraRel.Tests
         }
 
         [Fact]
+        public void GoesOnWhenAProcessEndsBeforeItIsKilled()
+        {
+            var strategy = AutofacContainer.InitializeContainer().Resolve<IEnumerable<IRemovalStrategy>>().OfType<CydaDexRemovalStrategy>().Single();
+            using var sync = StartProcess("empowerSync");
+            // Ends by itself while the first one's kill is awaited, so the process is gone when its turn comes.
+            using var endingSync = new SleepingProcess(Process.Start(sync.Process.StartInfo.FileName, "0.9"));
+            using var hub = StartProcess("LiveUpdateHub");
+
+            strategy.Cleanup();
+
+            Assert.True(hub.Process.WaitForExit(5000));
+            Assert.DoesNotContain("Error occurred during clean up", Logged);
+        }
+
+        [Fact]
         public void DeregistersWellKnownAddinsThroughTheAdxRegistrator()
         {
-            var withRegistrator = MakeFolder(Work, "with");
+            // The folder without a registrator is listed first, before its subfolder with one.
+            var withRegistrator = MakeFolder(Work, "without/with");
             var addin = MakeFile(withRegistrator, "empower.dll");
             MakeFile(withRegistrator, "empower.unknown.dll");
             MakeScript(withRegistrator, "adxregistrator.exe");
             MakeFile(Work, "without/empower.docs.WordAddin.dll");
             var adxRegistrator = AutofacContainer.InitializeContainer().Resolve<IAdxRegistratorService>();
 
-            adxRegistrator.DeregisterWellKnownAddins(withRegistrator);
             adxRegistrator.DeregisterWellKnownAddins(Path.Combine(Work, "without"));
 
             Assert.Equal(new[] { $"adxregistrator.exe /uninstall={addin} /privileges=admin /log={withRegistrator}/adx_empower.dll.log" }, Calls);

@@ -24,10 +24,12 @@ namespace talraRel.Tests
             SetValues(LocalMachine, Uninstall + @"\{0f0f0f0f-0000-4000-8000-000000000002}", ("DisplayName", "Other"),
                 ("Publisher", "Other"), ("UninstallString", "MsiExec.exe /X{0f0f0f0f-0000-4000-8000-000000000002}"));
             SetValues(LocalMachine, Installer + @"\Products\11c0e6a9", ("ProductName", "empower slides"));
+            SetValues(LocalMachine, Installer + @"\Products\22c0e6a9", ("ProductName", "empower docs"));
             SetValues(LocalMachine, Installer + @"\Products\f0f0f0f0", ("ProductName", "Other"));
             SetValues(LocalMachine, Installer + @"\Features\11c0e6a9", ("Core", ""));
             SetValues(LocalMachine, Installer + @"\Features\f0f0f0f0", ("Core", ""));
             SetValues(LocalMachine, Installer + @"\UpgradeCodes\aa11c0e6", ("11c0e6a9", ""));
+            SetValues(LocalMachine, Installer + @"\UpgradeCodes\aa22c0e6", ("22c0e6a9", ""));
             SetValues(LocalMachine, Installer + @"\UpgradeCodes\bbf0f0f0", ("f0f0f0f0", ""));
             SetValues(LocalMachine, Installer + @"\Dependencies\{9a6e0c11-0000-4000-8000-000000000001}");
             SetValues(LocalMachine, Installer + @"\Dependencies\{0f0f0f0f-0000-4000-8000-000000000002}");
@@ -45,6 +47,7 @@ namespace talraRel.Tests
 
             AssertGone(LocalMachine, Uninstall + @"\{9a6e0c11-0000-4000-8000-000000000001}", Installer + @"\Products\11c0e6a9",
                 Installer + @"\Features\11c0e6a9", Installer + @"\UpgradeCodes\aa11c0e6", @"SOFTWARE\empower\slides",
+                Installer + @"\Products\22c0e6a9", Installer + @"\UpgradeCodes\aa22c0e6",
                 Installer + @"\Dependencies\{9a6e0c11-0000-4000-8000-000000000001}",
                 @"SOFTWARE\Classes\empower.slides.connect", @"SOFTWARE\Classes\CLSID\{c1}", @"SOFTWARE\Classes\Record\{r1}");
             AssertKept(LocalMachine, Uninstall + @"\{0f0f0f0f-0000-4000-8000-000000000002}", Installer + @"\Products\f0f0f0f0",
@@ -92,13 +95,15 @@ namespace talraRel.Tests
             SetValues(Users, @"jdoe\" + pptAddins + @"\mio_pptchartsprototype.addinmodule");
             SetValues(Users, @"jdoe\" + pptAddins + @"\other.addin");
             SetValues(Users, @"jdoe\SOFTWARE\cydadex\mio.charting.powerpointaddin", ("Installed", installed));
+            SetValues(Users, @"jdoe\SOFTWARE\Microsoft\Installer\UpgradeCodes\b7b9d4157b479f14aacf6cfc25ab03df", ("e4e9747f209b2234bb7aeec8feb9cf34", ""));
 
             Cleanup<CydaDexRemovalStrategy>();
 
             AssertGone(LocalMachine, Uninstall + @"\{f7479e4e-b902-4322-bba7-ee8cef9bfc43}",
                 pptAddins + @"\mio_pptchartsprototype.addinmodule", pptAddins + @"\zempower_charts.addinmodule", @"SOFTWARE\CydaDex\empower");
             AssertKept(LocalMachine, pptAddins + @"\other.addin", @"SOFTWARE\CydaDex\other");
-            AssertGone(Users, @"jdoe\" + pptAddins + @"\mio_pptchartsprototype.addinmodule", @"jdoe\SOFTWARE\cydadex\mio.charting.powerpointaddin");
+            AssertGone(Users, @"jdoe\" + pptAddins + @"\mio_pptchartsprototype.addinmodule", @"jdoe\SOFTWARE\cydadex\mio.charting.powerpointaddin",
+                @"jdoe\SOFTWARE\Microsoft\Installer\UpgradeCodes\b7b9d4157b479f14aacf6cfc25ab03df");
             AssertKept(Users, @"jdoe\" + pptAddins + @"\other.addin");
             Assert.False(Directory.Exists(installed));
         }

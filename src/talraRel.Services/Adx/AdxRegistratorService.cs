@@ -63,7 +63,7 @@ namespace talraRel.Services.Adx
                     if (!_fileSystem.File.Exists(_fileSystem.Path.Combine(currentFileFolder, CONST_ADXREGISTRATOR_EXE)))
                     {
                         _logWrapper.Trace("No adxregistrator found. Skipping deregistration");
-                        return;
+                        continue;
                     }
                     _logWrapper.Trace("Found an addin in '{0}'. Starting deregistration process", _stringAnonymizer.TryAnonymizePathOrUrl(addInPath));
                     var args = $"/uninstall=\"{addInPath}\" /privileges=admin /log=\"{_fileSystem.Path.Combine(currentFileFolder, $"adx_{_fileSystem.Path.GetFileName(addInPath)}.log")}\"";

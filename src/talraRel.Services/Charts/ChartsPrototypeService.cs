@@ -78,9 +78,7 @@ namespace talraRel.Services.Charts
                     return;
                 using (var featuresRootKey = installerRootKey.OpenSubKey("Features", true))
                 {
-                    if (featuresRootKey == null)
-                        return;
-                    foreach (var subKeyName in featuresRootKey.GetSubKeyNames())
+                    foreach (var subKeyName in featuresRootKey?.GetSubKeyNames() ?? new string[0])
                     {
                         if (subKeyName.Equals( "E4E9747F209B2234BB7AEEC8FEB9CF34", StringComparison.OrdinalIgnoreCase) ||
                             subKeyName.Equals( "1F623E91B59C86948A2AF5592F857B1C", StringComparison.OrdinalIgnoreCase))
@@ -92,9 +90,7 @@ namespace talraRel.Services.Charts
                 }
                 using (var productInstallerKey = installerRootKey.OpenSubKey("Products", true))
                 {
-                    if (productInstallerKey == null)
-                        return;
-                    foreach (var subKeyName in productInstallerKey.GetSubKeyNames())
+                    foreach (var subKeyName in productInstallerKey?.GetSubKeyNames() ?? new string[0])
                     {
                         if (subKeyName.Equals("E4E9747F209B2234BB7AEEC8FEB9CF34", StringComparison.OrdinalIgnoreCase) ||
                             subKeyName.Equals("1F623E91B59C86948A2AF5592F857B1C", StringComparison.OrdinalIgnoreCase))

@@ -351,7 +351,7 @@ namespace talraRel.Services.Installer
 
             _logWrapper.Trace(
                 $"Cleaning Classes\\Installer\\Features\\{productKeyName}");
-            installerFeaturesKey.DeleteSubKeyTree(productKeyName);
+            installerFeaturesKey.DeleteSubKeyTree(productKeyName, false);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
@@ -27,8 +28,15 @@ namespace talraRel.Services.Processes
             var procs = Process.GetProcessesByName(processName);
             foreach (var proc in procs)
             {
-                _logWrapper.Trace($"Killing process {proc.ProcessName} ({proc.Id})");
-                proc.Kill();
+                try
+                {
+                    _logWrapper.Trace($"Killing process {proc.ProcessName} ({proc.Id})");
+                    proc.Kill();
+                }
+                catch (Exception e)
+                {
+                    _logWrapper.Warn(e, $"Unable to kill process {processName}");
+                }
 
                 Thread.Sleep(1000); // Wait 1 secs
             }
