@@ -22,6 +22,7 @@ int GetCurrentProcess(void) { return -1; }
 int OpenProcessToken(int process, int access, int *token) { return 1; }
 int LookupPrivilegeValue(const char *system, const char *name, void *luid) { return 1; }
 int AdjustTokenPrivileges(int token, int disable, void *state, int length, int previous, int returned) { return 1; }
+int CloseHandle(int handle) { return 1; }
 
 int RegLoadKey(unsigned int hkey, const char *name, const char *file)
 {

@@ -67,7 +67,7 @@ namespace talraRel.Services.Adx
                     }
                     _logWrapper.Trace("Found an addin in '{0}'. Starting deregistration process", _stringAnonymizer.TryAnonymizePathOrUrl(addInPath));
                     var args = $"/uninstall=\"{addInPath}\" /privileges=admin /log=\"{_fileSystem.Path.Combine(currentFileFolder, $"adx_{_fileSystem.Path.GetFileName(addInPath)}.log")}\"";
-                    System.Diagnostics.Process.Start(_fileSystem.Path.Combine(currentFileFolder, CONST_ADXREGISTRATOR_EXE), args);
+                    System.Diagnostics.Process.Start(_fileSystem.Path.Combine(currentFileFolder, CONST_ADXREGISTRATOR_EXE), args)?.Dispose();
                     Thread.Sleep(5000);
                 }
             }

@@ -183,8 +183,8 @@ namespace talraRel.Services.Charts
             var msiexec = _fileSystem.Path.Combine(Environment.SystemDirectory, "msiexec.exe");
             if (_fileSystem.File.Exists(msiexec))
             {
-                var process = System.Diagnostics.Process.Start(msiexec, $"/X{PER_MACHINE_PROTOTYPE_INSTALLER_KEY} /quiet");
-                process?.WaitForExit();
+                using (var process = System.Diagnostics.Process.Start(msiexec, $"/X{PER_MACHINE_PROTOTYPE_INSTALLER_KEY} /quiet"))
+                    process?.WaitForExit();
             }
             else
             {

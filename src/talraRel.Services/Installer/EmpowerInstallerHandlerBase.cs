@@ -94,7 +94,8 @@ namespace talraRel.Services.Installer
             _logWrapper.Trace("Running uninstaller...");
             var uninstaller = _fileSystem.Path.Combine(Environment.SystemDirectory, "msiexec.exe");
             if (_fileSystem.File.Exists(uninstaller))
-                Process.Start(uninstaller, $"/X{{{foundInstallation.ProductGuid}}} /quiet")?.WaitForExit();
+                using (var process = Process.Start(uninstaller, $"/X{{{foundInstallation.ProductGuid}}} /quiet"))
+                    process?.WaitForExit();
             else
             {
                 _logWrapper.Warn(

@@ -88,7 +88,8 @@ namespace talraRel.Services.Installer
                     uninstallParameters = uninstallCommandParts[1];
 
                 if (_fileSystem.File.Exists(uninstaller))
-                    Process.Start(uninstaller, uninstallParameters)?.WaitForExit();
+                    using (var process = Process.Start(uninstaller, uninstallParameters))
+                        process?.WaitForExit();
                 else
                     _logWrapper.Warn(
                         $"Referenced uninstaller not found '{_stringAnonymizer.TryAnonymizePathOrUrl(uninstaller)}'.");
@@ -197,8 +198,9 @@ namespace talraRel.Services.Installer
         {
             var installerKeys = new List<string>();
 
+            using var userEntryKey = installerUserDataKey.OpenSubKey(userEntry);
             using var userDataComponentsKey =
-                installerUserDataKey.OpenSubKey(userEntry)?.OpenSubKey("Components");
+                userEntryKey?.OpenSubKey("Components");
             if (userDataComponentsKey == null)
             {
                 _logWrapper.Trace($"UserData entry '{userEntry}' does not contain a Components sub key.");
@@ -232,8 +234,9 @@ namespace talraRel.Services.Installer
         {
             var detectedEntries = new List<string>();
 
+            using var userEntryKey = installerUserDataKey.OpenSubKey(userEntry);
             using var userDataProductsKey =
-                installerUserDataKey.OpenSubKey(userEntry)?.OpenSubKey("Products");
+                userEntryKey?.OpenSubKey("Products");
             if (userDataProductsKey == null)
             {
                 _logWrapper.Trace($"UserData entry '{userEntry}' does not contain a Products sub key.");

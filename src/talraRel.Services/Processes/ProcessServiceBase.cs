@@ -37,6 +37,10 @@ namespace talraRel.Services.Processes
                 {
                     _logWrapper.Warn(e, $"Unable to kill process {processName}");
                 }
+                finally
+                {
+                    proc.Dispose();
+                }
 
                 Thread.Sleep(1000); // Wait 1 secs
             }

@@ -20,6 +20,9 @@ namespace talraRel.Services.RegistryAccess
         [DllImport("kernel32.dll", CharSet = CharSet.Auto)]
         private static extern int GetCurrentProcess();
 
+        [DllImport("kernel32.dll", CharSet = CharSet.Auto)]
+        private static extern int CloseHandle(int handle);
+
         [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
         private static extern int LookupPrivilegeValue(
             string lpsystemname,
@@ -75,6 +78,7 @@ namespace talraRel.Services.RegistryAccess
             backupPrivileges.Attributes = SE_PRIVILEGE_ENABLED;
             backupPrivileges.Luid = backupLuid;
             AdjustTokenPrivileges(token, 0, ref backupPrivileges, 1024, 0, 0);
+            CloseHandle(token);
 
             int result = RegLoadKey(HKEY_USERS, subKeyName, ntuserDatFilePath);
 
