@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -48,7 +47,7 @@ namespace talraRel.Tests
         [Fact]
         public void GoesOnWhenAProcessEndsBeforeItIsKilled()
         {
-            var strategy = AutofacContainer.InitializeContainer().Resolve<IEnumerable<IRemovalStrategy>>().OfType<CydaDexRemovalStrategy>().Single();
+            var strategy = Strategy<CydaDexRemovalStrategy>();
             using var sync = StartProcess("empowerSync");
             // Ends by itself while the first one's kill is awaited, so the process is gone when its turn comes.
             using var endingSync = new SleepingProcess(Process.Start(sync.Process.StartInfo.FileName, "0.9"));

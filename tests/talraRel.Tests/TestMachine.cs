@@ -51,9 +51,12 @@ namespace talraRel.Tests
 
         public static string Logged => string.Join("\n", Log.Logs);
 
+        /// <summary>The strategy of that type as the program gets it from the container.</summary>
+        public static T Strategy<T>() where T : IRemovalStrategy =>
+            AutofacContainer.InitializeContainer().Resolve<IEnumerable<IRemovalStrategy>>().OfType<T>().Single();
+
         /// <summary>Runs the strategy of that type as the program gets it from the container.</summary>
-        public static void Cleanup<T>() where T : IRemovalStrategy =>
-            AutofacContainer.InitializeContainer().Resolve<IEnumerable<IRemovalStrategy>>().OfType<T>().Single().Cleanup();
+        public static void Cleanup<T>() where T : IRemovalStrategy => Strategy<T>().Cleanup();
 
         public static void SetValues(RegistryKey root, string path, params (string Name, object Value)[] values)
         {
